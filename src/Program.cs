@@ -6,7 +6,10 @@
  * range as the 0.5 defaults and call Render repeatedly with a growing time.
  */
 using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -175,6 +178,91 @@ namespace Marathon
             for (int row = 0; row < rows; row++)
                 System.Runtime.InteropServices.Marshal.Copy(buf, row * cols, IntPtr.Add(bd.Scan0, row * bd.Stride), cols);
             Bitmap.UnlockBits(bd);
+        }
+    }
+
+    internal static class Program
+    {
+        [STAThread]
+        static void Main(string[] args)
+        {
+            Application.Run(new MainForm(args));
+        }
+    }
+
+    // Main window: the animated background with one clickable row per server from servers.json
+    // beside the exe, or from the path given as the first argument.
+    internal class MainForm : Form
+    {
+        public readonly ServerEntry[] Servers;
+        public readonly List<HotSpot> HotSpots = new List<HotSpot>();
+        public PixelBackground Background;
+        public ServerEntry Selected;
+        private readonly DateTime start = DateTime.Now;
+        private readonly Timer timer = new Timer { Interval = 30 };
+
+        public MainForm(string[] args)
+        {
+            Text = "Marathon";
+            ClientSize = new Size(640, 400);
+            DoubleBuffered = true;
+            string path = args.Length > 0 ? args[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "servers.json");
+            Servers = new JavaScriptSerializer().Deserialize<ServerEntry[]>(File.ReadAllText(path));
+            for (int i = 0; i < Servers.Length; i++)
+            {
+                var server = Servers[i];
+                HotSpots.Add(new HotSpot
+                {
+                    Id = server.Name,
+                    Rect = new RectangleF(20, 20 + i * 30, 400, 26),
+                    // Selects the server: its row is drawn highlighted and the title names it.
+                    OnClick = () => { Selected = server; Text = "Marathon - " + server.Name + " (" + server.Address + ")"; Invalidate(); }
+                });
+            }
+            timer.Tick += (s, e) => Animate();
+            timer.Start();
+        }
+
+        // Renders the next frame with the seconds since start and repaints.
+        public void Animate()
+        {
+            Background.Render((float)(DateTime.Now - start).TotalSeconds);
+            Invalidate();
+        }
+
+        protected override void OnResize(EventArgs e)
+        {
+            base.OnResize(e);
+            Background = new PixelBackground(ClientSize.Width, ClientSize.Height);
+        }
+
+        protected override void OnMouseMove(MouseEventArgs e)
+        {
+            base.OnMouseMove(e);
+            Background.TargetX = (float)e.X / ClientSize.Width;
+            Background.TargetY = (float)e.Y / ClientSize.Height;
+        }
+
+        protected override void OnMouseClick(MouseEventArgs e)
+        {
+            base.OnMouseClick(e);
+            HotSpots.FirstOrDefault(h => h.Rect.Contains(e.Location))?.OnClick();
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            // Nearest-neighbour stretch so one cell covers Pixel by Pixel screen pixels.
+            e.Graphics.InterpolationMode = InterpolationMode.NearestNeighbor;
+            e.Graphics.PixelOffsetMode = PixelOffsetMode.Half;
+            e.Graphics.DrawImage(Background.Bitmap, 0, 0, Background.Cols * PixelBackground.Pixel, Background.Rows * PixelBackground.Pixel);
+            for (int i = 0; i < Servers.Length; i++)
+            {
+                var server = Servers[i];
+                if (server == Selected)
+                    e.Graphics.FillRectangle(Brushes.DimGray, HotSpots[i].Rect);
+                e.Graphics.DrawString(server.Name + "    " + server.Map + "    " + server.Players + "/" + server.MaxPlayers,
+                    Font, Brushes.White, HotSpots[i].Rect.Location);
+            }
         }
     }
 }
